@@ -324,6 +324,22 @@ namespace BisClientProxyWcfClient
         public void SetSessionId(string sessionId)
         {
         }
+
+        /// <summary>
+        /// Aborts the channel. Under Mono, Abort creates a channel that could not be created before,
+        /// which fails when nothing listens: then there is nothing to abort.
+        /// </summary>
+        public new void Abort()
+        {
+            try
+            {
+                base.Abort();
+            }
+            catch (Exception e)
+            {
+                WcfTracer.Instance.TraceWithComputer(ComputerName, "Abort: {0}", e.Message);
+            }
+        }
         #endregion
     }
 }

@@ -5,7 +5,7 @@ using BisClientProxyWcfContracts;
 using BisBase.Core;
 using Bis.Core;
 using BisClientProxyInterfaces.Authentication;
-using BisClientProxyClientManager;
+using static BisClientProxyWcfClient.BisClientProxyClientManager;
 
 namespace BisClientProxyWcfClient
 {

@@ -65,6 +65,22 @@ namespace BisClientProxyWcfClient
 
         public string ComputerName { get; set; }
 
+        /// <summary>
+        /// Aborts the channel. Under Mono, Abort creates a channel that could not be created before,
+        /// which fails when nothing listens: then there is nothing to abort.
+        /// </summary>
+        public new void Abort()
+        {
+            try
+            {
+                base.Abort();
+            }
+            catch (Exception e)
+            {
+                WcfTracer.Instance.TraceWithComputer(ComputerName, "Abort: {0}", e.Message);
+            }
+        }
+
         public AuthenticationResult SynchronLogon(string myComputer, string username, string password, int timeoutSeconds)
         {
             WcfTracer.Instance.TraceOutputWithComputer(ComputerName, "SynchronLogon: username: {0}, timeoutSeconds:{1}", username, timeoutSeconds);

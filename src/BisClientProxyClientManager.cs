@@ -225,11 +225,10 @@ namespace BisClientProxyWcfClient
                 // The old callbacks are closed before the clients are torn down, so that
                 // notifications from a dying session do not reach the new handlers.
                 _BisClientProxyCallBacks.Close();   // Close old call backs
-                // Abort before Close: Close on a faulted channel throws, while Close after Abort
-                // only completes the teardown.
-                _BisClientProxyClient.Abort();      // first abort, then close ... avoid the stupid exception!!!
+                // The client is only aborted: Close on a faulted channel throws, and on a duplex
+                // client it waits for a timeout. Close after Abort only completes the context's teardown.
+                _BisClientProxyClient.Abort();
                 _BisClientProxyContext.Abort();
-                _BisClientProxyClient.Close();
                 _BisClientProxyContext.Close();
             }
             // A new callback object and instance context are built on every reconnect, because a
@@ -251,9 +250,8 @@ namespace BisClientProxyWcfClient
             // close connections - Alarms
             if (_AlarmMessagesProxyClient != null)
             {
-                _AlarmMessagesProxyClient.Abort();      // first abort, then close ... avoid the stupid exception!!!
+                _AlarmMessagesProxyClient.Abort();
                 _AlarmMessagesProxyContext.Abort();
-                _AlarmMessagesProxyClient.Close();
                 _AlarmMessagesProxyContext.Close();
             }
             // The alarm channel has its own callback object and context, which are independent of
@@ -373,11 +371,9 @@ namespace BisClientProxyWcfClient
                     // The state channel is opened first; if it fails, the alarm channel is not
                     // opened and the catch aborts both.
                     _BisClientProxyClient.Open();
-                    foreach (IContextChannel channel in _BisClientProxyContext.OutgoingChannels)
-                        channel.OperationTimeout = new TimeSpan(0, 2, 0);   // 2 min.
+                    _BisClientProxyClient.InnerChannel.OperationTimeout = new TimeSpan(0, 2, 0);   // 2 min.
                     _AlarmMessagesProxyClient.Open();
-                    foreach (IContextChannel channel in _AlarmMessagesProxyContext.OutgoingChannels)
-                        channel.OperationTimeout = new TimeSpan(0, 2, 0);   // 2 min.
+                    _AlarmMessagesProxyClient.InnerChannel.OperationTimeout = new TimeSpan(0, 2, 0);   // 2 min.
                     // Opened is set before the channel events are attached, so a Closed or Faulted
                     // raised later replaces it with ConnectError.
                     UpdateState(ConnectionState.Opened);
@@ -907,6 +903,7 @@ namespace BisClientProxyWcfClient
                                     }
                                     catch
                                     {
+                                        ForceWcfReconnect();
                                     }
                                 }
                                 break;
@@ -1463,7 +1460,6 @@ namespace BisClientProxyWcfClient
                     // The timer is released before the logoff, so no check can start reconnecting
                     // during disposal.
                     _CheckConnectionTimer.Dispose();
-                    _CheckConnectionTimer = null;
                 }
 
                 // The channels are only closed when Connected; in other states the clients are
@@ -1475,10 +1471,8 @@ namespace BisClientProxyWcfClient
                     Logoff(); // deinscribe
                     try
                     {
-                        _BisClientProxyClient.Abort(); // first abort, then close ... avoid the stupid exception!!!
+                        _BisClientProxyClient.Abort(); // abort closes the channels, Close would wait for a timeout
                         _AlarmMessagesProxyClient.Abort();
-                        _BisClientProxyClient.Close();
-                        _AlarmMessagesProxyClient.Close();
                     }
                     catch (Exception x)
                     {
@@ -1804,6 +1798,44 @@ namespace BisClientProxyWcfClient
             return result;
         }
         #endregion
+    }
+    #endregion
+
+    #region internal
+
+    /// <summary>
+    /// Stops the check connection timer of a <see cref="BisClientProxyClientManager" /> while it lives,
+    /// and starts it again on Dispose, if it was running.
+    /// </summary>
+    internal class ConnectionTimerStopperStarter : IDisposable
+    {
+        /// <summary>
+        /// Manager owning the timer
+        /// </summary>
+        private BisClientProxyClientManager _Manager;
+        /// <summary>
+        /// Indicates if the timer was running on creation
+        /// </summary>
+        private bool _TimerWasRunning;
+
+        /// <summary>
+        /// Constructor: stops the timer if it is running
+        /// </summary>
+        /// <param name="manager">manager owning the timer</param>
+        public ConnectionTimerStopperStarter(BisClientProxyClientManager manager)
+        {
+            _Manager = manager;
+            _TimerWasRunning = manager.StopCheckConnectionTimerIfRunning();
+        }
+
+        /// <summary>
+        /// Starts the timer again, if it was running on creation
+        /// </summary>
+        public void Dispose()
+        {
+            if (_TimerWasRunning)
+                _Manager.StartCheckConnectionTimer();
+        }
     }
     #endregion
 

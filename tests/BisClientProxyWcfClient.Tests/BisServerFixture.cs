@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using BisClientProxyInterfaces.Entities;
+using BisClientProxyWcfClient;
+using BisServer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BisClientProxyWcfClient.Tests
+{
+    /// <summary>
+    /// Hosts the stand-in server in this process for all tests.
+    /// </summary>
+    public class BisServerFixture : IDisposable
+    {
+        public BisServerFixture()
+        {
+            Host = new BisServerHost(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
+        }
+
+        public BisServerHost Host { get; }
+
+        public void Dispose()
+        {
+            Host.Dispose();
+        }
+    }
+
+    [CollectionDefinition("BisServer")]
+    public class BisServerCollection : ICollectionFixture<BisServerFixture>
+    {
+    }
+
+    /// <summary>
+    /// A manager for the computer "localhost" of the tests' App.config, and the states its handler is told.
+    /// </summary>
+    public sealed class Connection : IDisposable
+    {
+        public Connection(string computer = "localhost")
+        {
+            Manager = new BisClientProxyClientManager(computer);
+            Manager.SubscribeConnectionState(state => { lock (States) States.Add(state); });
+        }
+
+        public BisClientProxyClientManager Manager { get; }
+
+        public List<ConnectionState> States { get; } = new List<ConnectionState>();
+
+        /// <summary>
+        /// A new manager, logged on as operator.
+        /// </summary>
+        public static Connection LoggedOn()
+        {
+            var connection = new Connection();
+            connection.Manager.SynchronLogon("operator", "secret", 60);
+            Assert.Equal(ConnectionState.Connected, connection.Manager.State);
+            return connection;
+        }
+
+        public bool WasTold(params ConnectionState[] states)
+        {
+            lock (States)
+                return string.Join(",", States).Contains(string.Join(",", states));
+        }
+
+        public void Dispose()
+        {
+            Manager.Dispose();
+        }
+
+        /// <summary>
+        /// Waits at most 15 s for the condition.
+        /// </summary>
+        public static void WaitFor(Func<bool> condition)
+        {
+            DateTime end = DateTime.Now.AddSeconds(15);
+            while (!condition() && DateTime.Now < end)
+                Thread.Sleep(50);
+            Assert.True(condition());
+        }
+    }
+}
