@@ -71,6 +71,14 @@ namespace BisServer
                 user.SetAttributeValue("Password", newPassword);
         }
 
+        /// <summary>
+        /// The ids of the logged-on sessions.
+        /// </summary>
+        public string[] SessionIds
+        {
+            get { lock (_Lock) return _Sessions.Select(s => s.SessionId).ToArray(); }
+        }
+
         public void AddSession(ClientProxyService session)
         {
             lock (_Lock)

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using BisClientProxyInterfaces.Entities;
-using BisClientProxyWcfClient;
+using BisClientProxyWcfContracts;
 using BisServer;
+using Ixdalin.BIS.CommonRequirementsInterfaces;
+using Ixdalin.BIS.SystemInterfaceDataObjects;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -81,5 +83,56 @@ namespace BisClientProxyWcfClient.Tests
                 Thread.Sleep(50);
             Assert.True(condition());
         }
+    }
+
+    /// <summary>
+    /// The caller's alarm callbacks: records what the server tells, one line each.
+    /// </summary>
+    public class AlarmRecorder : IAlarmMessageWcfCallbacks
+    {
+        public List<string> Lines { get; } = new List<string>();
+
+        public List<AlarmMessage> Messages { get; } = new List<AlarmMessage>();
+
+        public void OnAlarmMessageStateChanged(EAlarmMessageState oldState, EAlarmMessageState newState, AlarmMessage message, DateTime timeChanged, string user, string authorizationGroup)
+        {
+            lock (Lines)
+            {
+                Messages.Add(message);
+                Lines.Add(string.Format("{0} {1}->{2} {3}", message.Identifier, oldState, newState, message.AlarmDetector.FullName));
+            }
+        }
+
+        public void OnAlarmMessageAcceptConfirmed(uint identifier, bool accepted) { Add("accepted {0} {1}", identifier, accepted); }
+
+        public void OnAddIpToIISAccessListConfirmed(uint transactionId) { Add("ip added {0}", transactionId); }
+
+        public void OnAlarmMessagesDeleteConfirmed(uint transactionId, string nonDeleted) { Add("deleted {0} not:{1}", transactionId, nonDeleted); }
+
+        public void OnAlarmMessageError(int errorCode) { Add("error {0}", errorCode); }
+
+        public bool OnPing(int pingNumber) { return true; }
+
+        private void Add(string format, params object[] args)
+        {
+            lock (Lines)
+                Lines.Add(string.Format(format, args));
+        }
+
+        public bool Has(string line)
+        {
+            lock (Lines)
+                return Lines.Contains(line);
+        }
+    }
+
+    public class Command : ICommandValue
+    {
+        public Command(string name)
+        {
+            CommandXml = string.Format("<Command Name=\"{0}\" />", name);
+        }
+
+        public string CommandXml { get; }
     }
 }
