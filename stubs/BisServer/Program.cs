@@ -30,7 +30,8 @@ namespace BisServer
         private static ServiceHost Open(Type service, Type contract, int port)
         {
             var host = new ServiceHost(service, new Uri(string.Format("net.tcp://localhost:{0}/BisClientProxyInterfaces", port)));
-            host.AddServiceEndpoint(contract, new NetTcpBinding(SecurityMode.None), "");
+            // Mono keeps the connection of a client that aborted: allow many
+            host.AddServiceEndpoint(contract, new NetTcpBinding(SecurityMode.None) { MaxConnections = 10000 }, "");
             host.Open();
             return host;
         }

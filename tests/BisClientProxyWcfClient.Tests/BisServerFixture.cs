@@ -14,26 +14,18 @@ using Xunit;
 namespace BisClientProxyWcfClient.Tests
 {
     /// <summary>
-    /// Hosts the stand-in server in this process for all tests.
+    /// Hosts the stand-in server in this process, anew for each test.
     /// </summary>
-    public class BisServerFixture : IDisposable
+    public abstract class ServerTest : IDisposable
     {
-        public BisServerFixture()
-        {
-            Host = new BisServerHost(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
-        }
+        private readonly BisServerHost _Host = new BisServerHost(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
 
-        public BisServerHost Host { get; }
+        protected BisData Data { get { return _Host.Data; } }
 
         public void Dispose()
         {
-            Host.Dispose();
+            _Host.Dispose();
         }
-    }
-
-    [CollectionDefinition("BisServer")]
-    public class BisServerCollection : ICollectionFixture<BisServerFixture>
-    {
     }
 
     /// <summary>

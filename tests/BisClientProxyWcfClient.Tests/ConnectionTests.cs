@@ -7,16 +7,8 @@ using Xunit;
 
 namespace BisClientProxyWcfClient.Tests
 {
-    [Collection("BisServer")]
-    public class ConnectionTests
+    public class ConnectionTests : ServerTest
     {
-        private readonly BisData _Data;
-
-        public ConnectionTests(BisServerFixture fixture)
-        {
-            _Data = fixture.Host.Data;
-        }
-
         [Fact]
         public void SynchronLogon_GoodCredentials_ConnectedAndHandlerToldOpenedThenConnected()
         {
@@ -60,13 +52,13 @@ namespace BisClientProxyWcfClient.Tests
         {
             using (var connection = Connection.LoggedOn())
             {
-                string[] before = _Data.SessionIds;
+                string[] before = Data.SessionIds;
 
                 connection.Manager.ForceWcfReconnect();
 
                 Connection.WaitFor(() => connection.WasTold(ConnectionState.ConnectError, ConnectionState.Opened, ConnectionState.Connected));
                 Assert.Equal(ConnectionState.Connected, connection.Manager.State);
-                Assert.Single(_Data.SessionIds.Except(before));
+                Assert.Single(Data.SessionIds.Except(before));
             }
         }
 
@@ -75,7 +67,7 @@ namespace BisClientProxyWcfClient.Tests
         {
             using (var connection = Connection.LoggedOn())
             {
-                _Data.ReportConnectionState(ConnectionState.ConnectError);
+                Data.ReportConnectionState(ConnectionState.ConnectError);
 
                 Connection.WaitFor(() => connection.WasTold(ConnectionState.ConnectError, ConnectionState.Opened, ConnectionState.Connected));
                 Assert.Equal(ConnectionState.Connected, connection.Manager.State);
@@ -98,13 +90,13 @@ namespace BisClientProxyWcfClient.Tests
         [Fact]
         public void Dispose_Connected_LogsOffAndReturns()
         {
-            string[] before = _Data.SessionIds;
+            string[] before = Data.SessionIds;
             var connection = Connection.LoggedOn();
-            string session = _Data.SessionIds.Except(before).Single();
+            string session = Data.SessionIds.Except(before).Single();
 
             connection.Dispose();
 
-            Assert.DoesNotContain(session, _Data.SessionIds);
+            Assert.DoesNotContain(session, Data.SessionIds);
             Assert.True(connection.Manager.IsDisposed);
         }
 
