@@ -1,6 +1,5 @@
 // Stand-in for the larger system's client-proxy interface assembly: the entities, authentication
 // and logon data types that the library and its server exchange.
-using System;
 using System.Runtime.Serialization;
 
 namespace BisClientProxyInterfaces.Entities
@@ -31,9 +30,6 @@ namespace BisClientProxyInterfaces.Entities
 
         [DataMember]
         public string State { get; set; }
-
-        [DataMember]
-        public DateTime Time { get; set; }
     }
 }
 

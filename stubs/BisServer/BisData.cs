@@ -163,7 +163,7 @@ namespace BisServer
                     _AlarmMessages.Add(message.Identifier, message);
                 }
             }
-            var notification = new LineConditionChangeNotification { FullName = detector.FullName, State = state, Time = DateTime.Now };
+            var notification = new LineConditionChangeNotification { FullName = detector.FullName, State = state };
             foreach (var session in Snapshot(_Sessions))
                 session.OnDetectorChanged(notification);
             if (message != null)

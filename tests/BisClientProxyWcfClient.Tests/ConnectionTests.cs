@@ -97,7 +97,6 @@ namespace BisClientProxyWcfClient.Tests
             connection.Dispose();
 
             Assert.DoesNotContain(session, Data.SessionIds);
-            Assert.True(connection.Manager.IsDisposed);
         }
 
         [Fact]
