@@ -403,10 +403,10 @@ namespace BisClientProxyWcfClient
                     string openError = string.Format("{0} | BisClient Proxy Client Manager: Could not connect to {1}: {2}", _ComputerName, _EndpointAddress.Uri, x.Message);
                     // Repeated identical failures are logged only once, so a server that stays
                     // unreachable does not flood the log every 2 s.
-                    if ((_LastOpenError != openError) && (openError.GetType() != _LastOpenErrorType))
+                    if ((_LastOpenError != openError) && (x.GetType() != _LastOpenErrorType))
                     {
                         _LastOpenError = openError;
-                        _LastOpenErrorType = openError.GetType();
+                        _LastOpenErrorType = x.GetType();
                         Bis.Core.BisLogger.Instance.WriteNormal(_LastOpenError);
                     }
                 }
@@ -585,9 +585,10 @@ namespace BisClientProxyWcfClient
                                 }
                                 catch (Exception x)
                                 {
-                                    // A failing logon call is only logged; the state is left
-                                    // unchanged and null is returned.
+                                    // A failing logon call is logged and null is returned; the
+                                    // timer reconnects and logs on again.
                                     Bis.Core.BisLogger.Instance.WriteWarning("{0} | BisClient Proxy Client Manager: SynchronLogon Exception: '{1}'", _ComputerName, x.Message);
+                                    ForceWcfReconnect();
                                 }
                             }
                         else
@@ -618,9 +619,10 @@ namespace BisClientProxyWcfClient
                 AuthenticationResult result = null;
                 if (!ConnectionFaulted)
                 {
-                    // DoOpen rebuilds the channels on every call, so an existing logon session is
-                    // replaced by a fresh channel.
-                    DoOpen();
+                    // The channels are opened only when there are none, so an existing logon
+                    // session is kept.
+                    if ((_State == ConnectionState.Unconnected) || (ConnectionState.ConnectError == _State))
+                        DoOpen();
                     try
                     {
                         // The result is null if the call throws or if the connection is marked
@@ -653,7 +655,8 @@ namespace BisClientProxyWcfClient
                 AuthenticationResult result = null;
                 if (!ConnectionFaulted)
                 {
-                    DoOpen();
+                    if ((_State == ConnectionState.Unconnected) || (ConnectionState.ConnectError == _State))
+                        DoOpen();
                     try
                     {
                         // Failures are logged and turn into a null result; no reconnect is forced
@@ -910,8 +913,9 @@ namespace BisClientProxyWcfClient
 
                             // notify
                             case ConnectionState.ConnectError:
+                            case ConnectionState.Opened:
                                 // Reconnect and logon again with the credentials saved by
-                                // SynchronLogon.
+                                // SynchronLogon; an open channel is only logged on.
                                 SynchronLogonForReconnect();
                                 break;
                         }
@@ -1462,9 +1466,8 @@ namespace BisClientProxyWcfClient
                     _CheckConnectionTimer.Dispose();
                 }
 
-                // The channels are only closed when Connected; in other states the clients are
-                // left as they are.
-                if (ConnectionState.Connected == _State)
+                // The channels are closed in every state in which the clients exist.
+                if (_BisClientProxyClient != null)
                 {
                     // Logoff stops the timer again, but that has no effect because the timer is
                     // already disposed.

@@ -110,13 +110,23 @@ namespace BisClientProxyWcfClient.Tests
                 Assert.Equal(ELogonResult.NoError, good.ELogonResult);
                 Assert.Equal("GU-2", good.AuthorizationIdentifier);
                 Assert.Equal(ELogonResult.WrongUserOrPassword, wrong.ELogonResult);
+
+                // A logged-on session stays, and a lost one is logged on again by the timer.
+                connection.Manager.SynchronLogon("operator", "secret", 60);
+                Assert.Equal(ELogonResult.NoError, connection.Manager.CheckUserAuthentication("guard", "guard1", 60).ELogonResult);
+                Assert.Equal(ConnectionState.Connected, connection.Manager.State);
+                Assert.NotNull(connection.Manager.ReadLogonData());
+                connection.Manager.ForceWcfReconnect();
+                Assert.Equal(ELogonResult.NoError, connection.Manager.CheckUserAuthentication("guard", "guard1", 60).ELogonResult);
+                Connection.WaitFor(() => connection.Manager.State == ConnectionState.Connected);
+                Assert.NotNull(connection.Manager.ReadLogonData());
             }
         }
 
         [Fact]
         public void ChangePassword_OldPasswordMustMatch_NewOneHoldsFromThenOn()
         {
-            using (var connection = new Connection())
+            using (var connection = Connection.LoggedOn())
             {
                 var manager = connection.Manager;
                 Assert.Equal(ELogonResult.WrongUserOrPassword, manager.ChangePassword("guard", "wrong", "changed", 60).ELogonResult);
@@ -125,6 +135,7 @@ namespace BisClientProxyWcfClient.Tests
                 {
                     Assert.Equal(ELogonResult.WrongUserOrPassword, manager.CheckUserAuthentication("guard", "guard1", 60).ELogonResult);
                     Assert.Equal(ELogonResult.NoError, manager.CheckUserAuthentication("guard", "changed", 60).ELogonResult);
+                    Assert.Equal(ConnectionState.Connected, manager.State);
                 }
                 finally
                 {
