@@ -1537,7 +1537,7 @@ namespace BisClientProxyWcfClient
                     // Unsubscribe needs a live Connected session; otherwise it throws instead of
                     // silently skipping.
                     if (_State != ConnectionState.Connected || _BisClientProxyClient == null)
-                        throw new InvalidOperationException(string.Format("No WCF connection established."));
+                        throw new InvalidOperationException("No WCF connection established.");
 
                     using (new ConnectionTimerStopperStarter(this))
                     {
